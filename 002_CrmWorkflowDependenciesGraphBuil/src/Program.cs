@@ -43,9 +43,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
                 string etn = arguments[_paramAnchorEntityName];
                 DependenciesException.ThrowIf(String.IsNullOrEmpty(etn), "etn is null");
 
-                // "hh" is the 12-hour clock, so runs twelve hours apart produce the same default
-                // name and the later run overwrites the earlier file.
-                string filename = String.Format("dependencies-{0}.dgml", DateTime.Now.ToString("yyyy.MM.dd-hh_mm_ss"));
+                string filename = String.Format("dependencies-{0}.dgml", DateTime.Now.ToString("yyyy.MM.dd-HH_mm_ss"));
 
                 if (arguments.Count() > 1 && arguments.HasParam(_paramOutputFileName))
                 {
@@ -54,6 +52,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
 
                 BidirectionalGraph<Vertex, Edge<Vertex>> graph = new BidirectionalGraph<Vertex, Edge<Vertex>>();
                 TrackEntity(graph, etn);
+                PostProcessing(graph);
                 graph.ExportDgml(filename);
                 Console.WriteLine("completed, {0}...", filename);
             }
@@ -89,7 +88,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
                 // Only properties whose parent is an entity, plugin assembly or workflow get a
                 // Contains edge; other properties are left unlinked here.
                 if (!((vp.Parent != null) && (new[] { 
-                    componenttype.EntityName, 
+                    componenttype.Entity, 
                     componenttype.PluginAssembly, 
                     componenttype.Workflow
                 }).Contains(vp.Parent.Type)))
@@ -122,7 +121,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
         public static void TrackEntity(BidirectionalGraph<Vertex, Edge<Vertex>> graph, string entityname, params string[] wfnames)
         {
             // build the entity vertex
-            Vertex entityVertex = graph.AddOrFind(new Vertex(entityname, null));
+            Vertex entityVertex = graph.AddOrFind(new Vertex(entityname, null) { Type = componenttype.Entity });
             // Track marks an entity as visited; this guard stops endless recursion when entities
             // refer to each other through workflows.
             if (entityVertex.Track) return;
@@ -247,14 +246,14 @@ namespace CrmWorkflowDependencies.GraphBuilding
                         graph.AddEdge(new MyEdge(rVertex, "triggeronupdateattributelist", currentWf));
                     }
                     var p = (VertexProperty)rVertex;
-                    DependenciesException.ThrowIf(componenttype.EntityName != p.Parent.Type, "сущность");
+                    DependenciesException.ThrowIf(componenttype.Entity != p.Parent.Type, "сущность");
                     var etn = p.Parent.Alias;
                     if (SetEntityProperty.FirstOrDefault(p2 => p2.Alias == rVertex.Alias && p2.Parent.Alias == etn) != null)
                     {//Props
                         graph.AddEdge(new MyEdge(currentWf, "SetEntityProperty", rVertex));
                     }
                 }
-                else if (rVertex.Type == componenttype.EntityName)
+                else if (rVertex.Type == componenttype.Entity)
                 {
                     // A required entity starts a fresh tracking pass over all of its workflows,
                     // which is how the graph spreads across entities.
@@ -265,7 +264,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
                 #endregion
 
                 //statuscode 
-                if (rVertex.Type == componenttype.EntityName)
+                if (rVertex.Type == componenttype.Entity)
                 {
                     var etn = rVertex.Alias;
                     // Only SetState entries whose parent equals this entity vertex are handled, so
@@ -288,7 +287,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
                             vstatus.Parent = rVertex;
                             var vStatusCode = (VertexProperty)graph.AddOrFind(new VertexProperty(rVertex, "statuscode", "Статус"));
                             graph.AddEdge(new MyEdge(vStatusCode, "StatusValue", vstatus));
-                            DependenciesException.ThrowIf(componenttype.EntityName != state.Parent.Type, "2ой уровень - сущность");
+                            DependenciesException.ThrowIf(componenttype.Entity != state.Parent.Type, "2ой уровень - сущность");
                         }
                     }
                 }

@@ -64,6 +64,7 @@ namespace CrmWorkflowDependencies.Dependencies
 		[System.Runtime.Serialization.EnumMember()] SDKMessageProcessingStep = 92,
 		[System.Runtime.Serialization.EnumMember()] SDKMessageProcessingStepImage = 93,
 		[System.Runtime.Serialization.EnumMember()] ServiceEndpoint = 95,
+		[System.Runtime.Serialization.EnumMember()] WorkflowLabel = 10000,
 	}
 
 	public static class DependenciesExts

@@ -8,7 +8,7 @@ namespace CrmWorkflowDependencies.Dependencies
     {
         public string Url { get; set; }
         public bool Track { get; set; }
-        public CrmWorkflowDependencies.componenttype Type { get; set; }
+        public componenttype Type { get; set; }
         public Guid ID { get; set; }
         public string Alias { get; set; }
 

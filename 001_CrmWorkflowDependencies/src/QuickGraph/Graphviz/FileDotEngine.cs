@@ -4,7 +4,6 @@ using QuickGraph.Graphviz;
 using QuickGraph.Graphviz.Dot;
 using System.Text.RegularExpressions;
 using System.IO;
-using QuickGraph.Collections;
 
 namespace QuickGraph.Graphviz
 {
