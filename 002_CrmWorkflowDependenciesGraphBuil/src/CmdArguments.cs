@@ -21,7 +21,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
 
             // The split limit of 3 gives one part for a bare value, two for a bare "-name" (empty
             // prefix plus name) and three for "-name=value" or "-name:value".
-            Regex spliter = new Regex(@"^-{1,2}|^/|[^['\""]?.*]=['\""]?$|[^['\""]?.*]:['\""]?$",
+            Regex spliter = new Regex(@"^-{1,2}|^/|(?<=^(?:-{1,2}|/)[^=:'\""]*)[=:]",
               RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             // Strips at most one leading and one trailing quote, either kind, keeping the text

@@ -118,10 +118,14 @@ namespace Microsoft.Xrm.Client.Services
             return records.Single(r => r.LogicalName == entityName && r.Id == id);
         }
 
+        /// <summary>
+        /// A copy of the record with the columns asked for and its id; no column set asks for none.
+        /// </summary>
         static Entity Project(Entity record, ColumnSet columns)
         {
             var copy = new Entity(record.LogicalName, record.Id);
-            foreach (var a in record.Attributes.Where(a => columns.AllColumns || columns.Columns.Contains(a.Key) || a.Key == record.LogicalName + "id"))
+            foreach (var a in record.Attributes.Where(a => a.Key == record.LogicalName + "id" ||
+                columns != null && (columns.AllColumns || columns.Columns.Contains(a.Key))))
                 copy[a.Key] = a.Value;
             return copy;
         }
