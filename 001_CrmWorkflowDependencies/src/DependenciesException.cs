@@ -9,7 +9,7 @@ namespace CrmWorkflowDependencies
 	{
 		private const string _Msg = "Error when generating dependencies graph: ";
 
-		public DependenciesException(Exception innerException, string msg) : base(_Msg + msg)
+		public DependenciesException(Exception innerException, string msg) : base(_Msg + msg, innerException)
 		{ }
 
 		public DependenciesException(string msg) : this(null, msg)

@@ -241,7 +241,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
                 {
                     //触发属性
                     if (!String.IsNullOrEmpty(triggeronupdateattributelist) &&
-                     triggeronupdateattributelist.Contains(rVertex.Alias))
+                     triggeronupdateattributelist.Split(',').Contains(rVertex.Alias))
                     {
                         graph.AddEdge(new MyEdge(rVertex, "triggeronupdateattributelist", currentWf));
                     }

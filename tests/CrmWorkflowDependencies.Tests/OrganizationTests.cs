@@ -38,6 +38,7 @@ namespace CrmWorkflowDependencies.Tests
             var order = crm.Retrieve("salesorder", Order, "name");
             Assert.Equal("Order 1001", order["name"]);
             Assert.False(order.Contains("prioritycode"));
+            Assert.Null(crm.Retrieve(order, "customerid"));
             Assert.Equal(ActiveFabrikam, crm.Retrieve(crm.Retrieve("salesorder", Order), "customerid").Id);
         }
 

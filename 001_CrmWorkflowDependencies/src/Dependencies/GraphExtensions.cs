@@ -12,14 +12,10 @@ namespace CrmWorkflowDependencies.Dependencies
 	/// </summary>
 	public static class GraphExtensions
 	{
-		/// <summary>
-		/// Shared by every call to SaveGraphiz, so later saves start the minimum lengths where the
-		/// previous one stopped.
-		/// </summary>
-		private static int propertyEdgeLength = 1;
-
 		public static void SaveGraphiz(this IEdgeListGraph<Vertex, Edge<Vertex>> graph, string graphname)
 		{
+			// Each save starts the minimum lengths at 1 again.
+			var propertyEdgeLength = 1;
 			var fInfo = new System.IO.FileInfo(graphname);
 			// The old file is removed first so nothing from an earlier run can remain beside the
 			// new output.

@@ -101,7 +101,7 @@ namespace CrmWorkflowDependencies.Dependencies
 
         var etn = attr.Value.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
 
-        DependenciesException.ThrowIf(etn.Length <= 2, "AssemblyQualifiedName");
+        DependenciesException.ThrowIf(etn.Length < 2, "AssemblyQualifiedName");
         var typename = etn[0];
         var assemblyname = etn[1];
         var assemblyVertex = new Vertex(assemblyname) { Type = componenttype.PluginAssembly };

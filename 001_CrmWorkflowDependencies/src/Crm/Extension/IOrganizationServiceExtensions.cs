@@ -26,9 +26,9 @@ namespace CrmWorkflowDependencies.Crm.Extension
         public static Entity Retrieve(this IOrganizationService crmService,
             Entity source, string referenceName)
         {
-            // Returns null when the attribute holds null or anything other than an
+            // Returns null when the attribute is absent, holds null or anything other than an
             // EntityReference.
-            var erf = source[referenceName] as EntityReference;
+            var erf = (source.Contains(referenceName) ? source[referenceName] : null) as EntityReference;
             if (erf != null)
             {
                 return crmService.Retrieve(erf);
