@@ -154,7 +154,7 @@ namespace CrmWorkflowDependencies.GraphBuilding
                 // A synthetic dependency record lets BuildVertexFrom create the starting workflow
                 // vertex the same way as dependency records.
                 temp["dependentcomponenttype"] = new OptionSetValue((int)componenttype.Workflow);
-                temp["dependentcomponentobjectid"] = (Guid)currentWF.Id;
+                temp["dependentcomponentobjectid"] = currentWF.Id;
                 var currentWfVertex = crm.BuildVertexFrom(temp, "dependentcomponent");
                 graph.AddVertex(currentWfVertex);
 

@@ -68,9 +68,7 @@ namespace CrmWorkflowDependencies.Crm
                     string.Format("connection string '{0}' not found", connName));
 
             var crmConn = CrmConnection.Parse(connString.ConnectionString);
-            var proxy = new OrganizationService(crmConn);
-
-            return proxy;
+            return new OrganizationService(crmConn);
         }
     }
 }

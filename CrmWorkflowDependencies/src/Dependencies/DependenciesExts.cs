@@ -202,10 +202,9 @@ namespace CrmWorkflowDependencies.Dependencies
 
 			qa.AddAttributeValue("componenttype", (int) type);
 			qa.AddAttributeValue("objectid", oid);
-			var existbs = crm.RetrieveMultiple(qa).Entities;
 			// Returns null when there is no match, and only the first record when the component is
 			// in several solutions.
-			return existbs.FirstOrDefault();
+			return crm.RetrieveMultiple(qa).Entities.FirstOrDefault();
 		}
 
 		public static Entity RetrieveWorkflowSolutionComponent(this IOrganizationService crm, Guid wfid)
@@ -312,8 +311,7 @@ namespace CrmWorkflowDependencies.Dependencies
 			// The filter type 1 is kept as written. Changing it changes which workflow records are
 			// returned.
 			qe.Criteria.AddCondition("type", ConditionOperator.Equal, 1);
-			var existbs = crm.RetrieveMultiple(qe).Entities;
-			return existbs;
+			return crm.RetrieveMultiple(qe).Entities;
 		}
 
 		/// <summary>

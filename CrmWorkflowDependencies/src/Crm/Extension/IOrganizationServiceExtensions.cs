@@ -272,8 +272,7 @@ namespace CrmWorkflowDependencies.Crm.Extension
 
             // Yields an empty collection when nothing matches, so the FirstOrDefault callers
             // return null.
-            var collection = crm.RetrieveMultiple(query).Entities;
-            return collection;
+            return crm.RetrieveMultiple(query).Entities;
         }
     }
 }

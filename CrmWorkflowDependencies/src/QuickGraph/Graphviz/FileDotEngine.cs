@@ -14,11 +14,10 @@ namespace QuickGraph.Graphviz
     /// </summary>
     public string Run(GraphvizImageType imageType, string dot, string outputFileName)
     {
-      var streamOutput = outputFileName;
       FixDot(ref dot);
 
-      File.WriteAllText(streamOutput, dot);
-      return streamOutput;
+      File.WriteAllText(outputFileName, dot);
+      return outputFileName;
     }
 
     public void FixDot(ref string dot)
