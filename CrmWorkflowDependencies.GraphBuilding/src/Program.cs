@@ -207,17 +207,17 @@ namespace CrmWorkflowDependencies.GraphBuilding
             if (qn != null)
             {
                 var pAssemblyName = (VertexProperty)graph.AddOrFind(new VertexProperty(currentWf, "ActivityReference", null));
-                foreach (var _qn in qn)
+                foreach (var qualifiedName in qn)
                 {
-                    DependenciesException.ThrowIf(componenttype.PluginType != _qn.Type, "customAction type must be PluginType but '{0}'", _qn.Type);
-                    DependenciesException.ThrowIf(_qn.Parent == null, "VertexProperty parent is null");
-                    DependenciesException.ThrowIf(componenttype.PluginAssembly != _qn.Parent.Type, "customAction parent must be PluginAssembly, but {0}", _qn.Parent.Type);
+                    DependenciesException.ThrowIf(componenttype.PluginType != qualifiedName.Type, "customAction type must be PluginType but '{0}'", qualifiedName.Type);
+                    DependenciesException.ThrowIf(qualifiedName.Parent == null, "VertexProperty parent is null");
+                    DependenciesException.ThrowIf(componenttype.PluginAssembly != qualifiedName.Parent.Type, "customAction parent must be PluginAssembly, but {0}", qualifiedName.Parent.Type);
 
-                    var _v1 = graph.AddOrFind(_qn.Parent); //program
-                    var _v2 = graph.AddOrFind(_qn);        //type
+                    var assemblyVertex = graph.AddOrFind(qualifiedName.Parent);
+                    var typeVertex = graph.AddOrFind(qualifiedName);
                     // The edge starts at the workflow's single ActivityReference property vertex,
                     // not at the workflow itself.
-                    graph.AddEdge(new MyEdge(pAssemblyName, "AssemblyQualifiedName", _v2));
+                    graph.AddEdge(new MyEdge(pAssemblyName, "AssemblyQualifiedName", typeVertex));
                 }
             }
             #endregion

@@ -8,11 +8,11 @@ namespace CrmWorkflowDependencies.Dependencies
   /// </summary>
   public class VertexProperty : Vertex
   {
-    Vertex m;
+    Vertex _parent;
     public Vertex Parent
     {
-      get { return m; }
-      set { m = value; }
+      get { return _parent; }
+      set { _parent = value; }
     }
 
     public VertexProperty(Vertex parent, Object alias, string label = null) : base(alias.ToString(), label)

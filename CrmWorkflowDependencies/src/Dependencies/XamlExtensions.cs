@@ -99,11 +99,11 @@ namespace CrmWorkflowDependencies.Dependencies
         DependenciesException.ThrowIf(string.IsNullOrEmpty(attr.Value), "AssemblyQualifiedName value is empty");
         DependenciesException.ThrowIf(!attr.Value.Contains(','), "AssemblyQualifiedName must contains a ',' characters");
 
-        var etn = attr.Value.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
+        var qualifiedNameParts = attr.Value.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
 
-        DependenciesException.ThrowIf(etn.Length < 2, "AssemblyQualifiedName");
-        var typename = etn[0];
-        var assemblyname = etn[1];
+        DependenciesException.ThrowIf(qualifiedNameParts.Length < 2, "AssemblyQualifiedName");
+        var typename = qualifiedNameParts[0];
+        var assemblyname = qualifiedNameParts[1];
         var assemblyVertex = new Vertex(assemblyname) { Type = componenttype.PluginAssembly };
 
         return new VertexProperty(assemblyVertex, typename){Type = componenttype.PluginType};
